@@ -595,7 +595,7 @@ namespace ThirdGenProtocol
         public PackageResult SendDataByCard(IPackage iPackage, bool isPublicDevice = true,
             AbstractEquipment listEquipment = null, bool isBroadcast = false,bool isPortBroadcast = false, int clientTimeout = 30000)
         {
-            List<IPackage> iPackages = ChangeBinToPackagesPw((iPackage as PackageRequestV3).DataThree);
+            List<IPackage> iPackages = ChangeBinToPackagesPw((iPackage as PackageRequestV3)?.DataThree);
 
             LogHelper.WriteLog(new MsgInfo()
             {

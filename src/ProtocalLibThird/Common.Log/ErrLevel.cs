@@ -1,0 +1,7 @@
+namespace Common.Log
+{
+    public enum ErrLevel
+    {
+        信息
+    }
+}

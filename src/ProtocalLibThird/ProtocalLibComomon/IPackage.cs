@@ -1,0 +1,9 @@
+namespace ProtocalLibComomon
+{
+    /// <summary>
+    /// 协议包
+    /// </summary>
+    public interface IPackage
+    {
+    }
+}
