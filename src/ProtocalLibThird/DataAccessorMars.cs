@@ -606,8 +606,8 @@ namespace ThirdGenProtocol
 
             if (iPackage is PackageRequestV3)
             {
-                PackageRequestV3 request = (PackageRequestV3)iPackages[0];
-                if (request.DataThree == null || request.DataThree.Length == 0)
+                PackageRequestV3 request = (PackageRequestV3)iPackages.FirstOrDefault();
+                if (request == null || request.DataThree == null || request.DataThree.Length == 0)
                 {
                     return PackageResult.参数错误;
                 }

@@ -195,6 +195,7 @@ namespace ProtocalLibThird.Tests
             Assert.Equal(Bytes, Held(card));
             Assert.Equal(new byte[3], Held(card, 0x200));
             Assert.Equal(new byte[3], Held(other));
+            Assert.Equal(PackageResult.参数错误, Accessor.SendDataByCard(new PackageRequestV3 { DataThree = new byte[4] }, false, card));
         }
 
         [Fact]
