@@ -448,8 +448,8 @@ namespace ThirdGenProtocol
         public List<IPackage> ChangeBinToPackages(byte[] array)
         {
             List<IPackage> list = new List<IPackage>();
-            byte[] arrayNew = null;
-            byte[] arrayNew2 = null;
+            byte[] frame = null;
+            byte[] frameData = null;
             int pos = 64;
             int len;
 
@@ -477,18 +477,18 @@ namespace ThirdGenProtocol
                     return list;
                 }
 
-                arrayNew = new byte[len];
+                frame = new byte[len];
 
-                Array.Copy(array, pos, arrayNew, 0, len);
+                Array.Copy(array, pos, frame, 0, len);
 
-                arrayNew2 = new byte[arrayNew.Length - 32];
-                Array.Copy(arrayNew, 32, arrayNew2, 0, arrayNew2.Length);
+                frameData = new byte[frame.Length - 32];
+                Array.Copy(frame, 32, frameData, 0, frameData.Length);
                 pos += len;
 
-                uint ScanboardAddr = (uint)(arrayNew[6] + (arrayNew[7] << 8) + (arrayNew[8] << 16) + (arrayNew[9] << 24));
-                int SleepTime = arrayNew[14] + (arrayNew[15] << 8);
-                int Timeout = arrayNew[16] + (arrayNew[17] << 8);
-                int AfterTimeout = arrayNew[18] + (arrayNew[19] << 8);
+                uint ScanboardAddr = (uint)(frame[6] + (frame[7] << 8) + (frame[8] << 16) + (frame[9] << 24));
+                int SleepTime = frame[14] + (frame[15] << 8);
+                int Timeout = frame[16] + (frame[17] << 8);
+                int AfterTimeout = frame[18] + (frame[19] << 8);
                 //设置是否延时后置标记
                 if ((AfterTimeout & 0x80) != 0x80)
                 {
@@ -499,8 +499,8 @@ namespace ThirdGenProtocol
                 list.Add(new PackageRequestV3()
                 {
                     ScanboardAddr = ScanboardAddr,
-                    Length = arrayNew2.Length,
-                    DataThree = arrayNew2,
+                    Length = frameData.Length,
+                    DataThree = frameData,
                     SleepTime = SleepTime,
                     Timeout = Timeout,
                     AfterTimeout = AfterTimeout,
@@ -517,8 +517,8 @@ namespace ThirdGenProtocol
         public List<IPackage> ChangeBinToPackagesPw(byte[] array)
         {
             List<IPackage> list = new List<IPackage>();
-            byte[] arrayNew = null;
-            byte[] arrayNew2 = null;
+            byte[] frame = null;
+            byte[] frameData = null;
             int pos = 64;
             int len;
 
@@ -546,21 +546,21 @@ namespace ThirdGenProtocol
                     return list;
                 }
 
-                arrayNew = new byte[len];
+                frame = new byte[len];
 
-                Array.Copy(array, pos, arrayNew, 0, len);
+                Array.Copy(array, pos, frame, 0, len);
 
-                arrayNew2 = new byte[arrayNew.Length - 32];
-                Array.Copy(arrayNew, 32, arrayNew2, 0, arrayNew2.Length);
+                frameData = new byte[frame.Length - 32];
+                Array.Copy(frame, 32, frameData, 0, frameData.Length);
                 pos += len;
 
-                uint ScanboardAddr = (uint)(arrayNew[6] + (arrayNew[7] << 8) + (arrayNew[8] << 16) + (arrayNew[9] << 24));
-                int SleepTime = arrayNew[14] + (arrayNew[15] << 8);
-                int Timeout = arrayNew[16] + (arrayNew[17] << 8);
+                uint ScanboardAddr = (uint)(frame[6] + (frame[7] << 8) + (frame[8] << 16) + (frame[9] << 24));
+                int SleepTime = frame[14] + (frame[15] << 8);
+                int Timeout = frame[16] + (frame[17] << 8);
                 int AfterTimeout =0;
-                if ((arrayNew[19] & 0x80) == 0x80)
+                if ((frame[19] & 0x80) == 0x80)
                 {
-                    AfterTimeout =((arrayNew[19] & 0x7f)  << 8)| arrayNew[18];
+                    AfterTimeout =((frame[19] & 0x7f)  << 8)| frame[18];
                 }
                 //设置是否延时后置标记
                 else
@@ -572,8 +572,8 @@ namespace ThirdGenProtocol
                 list.Add(new PackageRequestV3()
                 {
                     ScanboardAddr = ScanboardAddr,
-                    Length = arrayNew2.Length,
-                    DataThree = arrayNew2,
+                    Length = frameData.Length,
+                    DataThree = frameData,
                     SleepTime = SleepTime,
                     Timeout = Timeout,
                     AfterTimeout = AfterTimeout,
